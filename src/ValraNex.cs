@@ -330,6 +330,11 @@ namespace ValraNex
                         // Create a new reader based on the stream
                         BinaryReader reader = new BinaryReader(myStream);
                         
+                        //A file too short to fill both buffers is not a data log
+                        if (myStream.Length < this.byteArraySetup.Length + this.byteArrayDataLog.Length)
+                        {
+                            throw new EndOfStreamException();
+                        }
                         
                         //First read Setup file
                         reader.Read(this.byteArraySetup, 0, this.byteArraySetup.Length);

@@ -135,6 +135,12 @@ namespace ValraNex.Tests
             Assert.Equal(Pattern(8, 1), this.log.ByteArraySetup);
             Assert.Equal(Pattern(40, 9), this.parsed.Last());
             Assert.Equal(this.log.CalcChecksum(), this.log.Checksum);
+
+            File.WriteAllBytes(Path.Combine(this.folder, "Short.vnx"), Pattern(20, 200));
+            Assert.Equal(new[] { "Open", "File I/O Error" }, Answer(this.log.LoadDataLogFromFile, true, "Short.vnx"));
+            Assert.Equal("Other.vnx", this.log.Filename);
+            Assert.Equal(Pattern(8, 1), this.log.ByteArraySetup);
+            Assert.Equal(2, this.parsed.Count);
         }
 
         [Fact]
