@@ -211,14 +211,12 @@ namespace ValraNex
 
         public UInt16 CalcChecksum()
         {
-            UInt16 crc = (UInt16)this.crcCalc.FastCrc16(0xffff, this.byteArrayDataLog, this.byteArrayDataLog.Length);
-            return crc;
+            return this.crcCalc.FastCrc16(0xffff, this.byteArrayDataLog, this.byteArrayDataLog.Length);
         }
 
         public void InitializeChecksum()
         {            
-            this.dataChecksum = (UInt16)this.crcCalc.FastCrc16(0xffff, this.byteArrayDataLog, this.byteArrayDataLog.Length);
-            return;
+            this.dataChecksum = this.crcCalc.FastCrc16(0xffff, this.byteArrayDataLog, this.byteArrayDataLog.Length);
         }
 
         public void SaveDataLogFileAs(Boolean saveWithDateTime)
@@ -370,9 +368,7 @@ namespace ValraNex
         public void CheckForDataLogSave()
         {
             //Check for save
-            UInt16 tempChecksum = CalcChecksum();
-
-            if (tempChecksum != Checksum)
+            if (CalcChecksum() != Checksum)
             {
                 DialogResult saveMessage = System.Windows.Forms.MessageBox.Show("Save active data log to file? (Data that is currently being viewed)", "Data log save.", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
 
