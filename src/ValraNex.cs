@@ -166,47 +166,27 @@ namespace ValraNex
 
         public UInt32 GetControllerVersionId()
         {            
-            UInt32 result;
-
-            result =  BitConverter.ToUInt32(this.byteArrayDataLog, this.dataLogHeader.OffsetDataStart);
-            
-            return result;
+            return BitConverter.ToUInt32(this.byteArrayDataLog, this.dataLogHeader.OffsetDataStart);
         }
 
         public UInt16 GetSetupCrcFromDataLog()
         {
-            UInt16 result;
-
-            result = BitConverter.ToUInt16(this.byteArrayDataLog, this.dataLogHeader.OffsetDataStart + 4);
-            
-            return result;
+            return BitConverter.ToUInt16(this.byteArrayDataLog, this.dataLogHeader.OffsetDataStart + 4);
         }
 
         public Int16 GetDataCountFromDataLog()
         {
-            Int16 result;
-
-            result = BitConverter.ToInt16(this.byteArrayDataLog, this.dataLogHeader.OffsetDataStart + 6);
-
-            return result;
+            return BitConverter.ToInt16(this.byteArrayDataLog, this.dataLogHeader.OffsetDataStart + 6);
         }
 
         public Int16 GetSampleRateFromDataLog()
         {
-            Int16 result;
-
-            result = BitConverter.ToInt16(this.byteArrayDataLog, this.dataLogHeader.OffsetDataStart + 8);
-
-            return result;
+            return BitConverter.ToInt16(this.byteArrayDataLog, this.dataLogHeader.OffsetDataStart + 8);
         }
 
         public Int16 GetDataStructSizeFromDataLog()
         {
-            Int16 result;
-
-            result = BitConverter.ToInt16(this.byteArrayDataLog, this.dataLogHeader.OffsetDataStart + 10);
-
-            return result;
+            return BitConverter.ToInt16(this.byteArrayDataLog, this.dataLogHeader.OffsetDataStart + 10);
         }
 
         public UInt16 CalcChecksum()
