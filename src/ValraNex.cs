@@ -13,7 +13,7 @@ namespace ValraNex
        private const Int32 offsetMemoryEndAddress = 24;
        private const Int32 offsetDataStart = 28;
 
-       private Byte[] stringId = new Byte[20];
+       private Byte[] stringId = new Byte[offsetMemoryStartAddress];
        private UInt32 memoryStartAddress;
        private UInt32 memoryEndAddress;
 
